@@ -32,7 +32,6 @@ namespace ScreenLock
         /// </summary>
         public static Dictionary<string, FRUser> UserList = new Dictionary<string, FRUser>();
 
-        FilterInfoCollection WebCams;
         public VideoCaptureDevice VideoSource;
 
         /// <summary>
@@ -86,7 +85,7 @@ namespace ScreenLock
 
         private void OpenCamera()
         {
-            WebCams = new FilterInfoCollection(FilterCategory.VideoInputDevice);
+            FilterInfoCollection WebCams = new FilterInfoCollection(FilterCategory.VideoInputDevice);
             if (WebCams.Count == 0)
             {
                 Status.Text = "No camera was found.";
