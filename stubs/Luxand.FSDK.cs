@@ -176,15 +176,12 @@ namespace Luxand
             width = bitmap.Width;
             height = bitmap.Height;
             int[] pixels = new int[width * height];
-            lock (bitmap)
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < height; y++)
             {
-                BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                for (int y = 0; y < height; y++)
-                {
-                    Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * width, width);
-                }
-                bitmap.UnlockBits(data);
+                Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * width, width);
             }
+            bitmap.UnlockBits(data);
             return pixels;
         }
     }
