@@ -27,7 +27,7 @@ namespace ScreenLock
         public delegate void UpdateUserlist();
         /// <summary>
         /// Static, so each subscriber stays referenced until it unsubscribes. Add_Click raises it
-        /// with no null check, so a subscriber must exist before Add is clicked.
+        /// when a subscriber exists.
         /// </summary>
         public static event UpdateUserlist UpdateUserlist_delegate;
 
@@ -43,9 +43,10 @@ namespace ScreenLock
 
         /// <summary>
         /// Latest webcam frame. It is written on the capture thread and read on the UI thread when
-        /// "Shot" is clicked.
+        /// "Shot" is clicked, each under mFrameLock.
         /// </summary>
         Bitmap mb;
+        private readonly object mFrameLock = new object();
 
         public Adduser()
         {
@@ -98,11 +99,18 @@ namespace ScreenLock
                 Photobase64 = "";
 
                 // The file is opened twice because each Image.FromStream call takes its own
-                // stream.
-                System.Drawing.Image image = System.Drawing.Image.FromStream(dialog.OpenFile());
-                RecordPhoto.Source = CommonFunc.ConvertBitmapImage(image);
-                Photobase64 = CommonFunc.GetBase64(CommonFunc.ZoomImage(image, 320));
-                FSDK.CImage image1 = new FSDK.CImage(System.Drawing.Image.FromStream(dialog.OpenFile()));
+                // stream. Each is closed once its image is read, so the file is not left locked.
+                FSDK.CImage image1;
+                using (Stream file = dialog.OpenFile())
+                {
+                    System.Drawing.Image image = System.Drawing.Image.FromStream(file);
+                    RecordPhoto.Source = CommonFunc.ConvertBitmapImage(image);
+                    Photobase64 = CommonFunc.GetBase64(CommonFunc.ZoomImage(image, 320));
+                }
+                using (Stream file = dialog.OpenFile())
+                {
+                    image1 = new FSDK.CImage(System.Drawing.Image.FromStream(file));
+                }
                 Luxand.FSDK.TFacePosition facePosition = image1.DetectFace();
                 // A width of 0 means no face was found. The photo is then cleared so Add stays
                 // disabled.
@@ -178,20 +186,28 @@ namespace ScreenLock
                 // Each line has the form "ID===template base64!!!photo base64". ID input is
                 // limited to letters, digits, '_' and '-', so a typed ID cannot contain the
                 // separators. The whole file is rewritten from the in-memory list.
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(templeFile, false);
-                foreach (KeyValuePair<string, FRUser> userlist in MainWindow.UserList)
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(templeFile, false))
                 {
-                    sw.WriteLine(userlist.Key + "===" + Convert.ToBase64String(userlist.Value.Templete) + "!!!" + userlist.Value.Photo);
+                    foreach (KeyValuePair<string, FRUser> userlist in MainWindow.UserList)
+                    {
+                        sw.WriteLine(userlist.Key + "===" + Convert.ToBase64String(userlist.Value.Templete) + "!!!" + userlist.Value.Photo);
 
+                    }
                 }
-
-                sw.Close();
             }
-            catch
+            catch (Exception ex)
             {
+                // Not saved: the user leaves the list again and the window stays open
+                MainWindow.UserList.Remove(ID_TextBox.Text);
+                System.Windows.MessageBox.Show("The user could not be saved: " + ex.Message);
+                return;
             }
 
-            Adduser.UpdateUserlist_delegate();
+            // No subscriber when the Settings window was closed before Add
+            if (Adduser.UpdateUserlist_delegate != null)
+            {
+                Adduser.UpdateUserlist_delegate();
+            }
             this.Close();
 
         }
@@ -214,9 +230,9 @@ namespace ScreenLock
         {
             Console.WriteLine("Txt_PreviewKeyDown = ");
             // Blocks Ctrl+V so pasted text cannot bypass the PreviewTextInput character filter.
-            if (e.KeyStates == Keyboard.GetKeyStates(Key.LeftCtrl) || e.KeyStates == Keyboard.GetKeyStates(Key.RightCtrl))
+            if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
             {
-                if (e.KeyStates == Keyboard.GetKeyStates(Key.V))
+                if (e.Key == Key.V)
                 {
                     e.Handled = true;
                     return;
@@ -273,10 +289,19 @@ namespace ScreenLock
                 // frame time to land before mb is read.
                 Thread.Sleep(200);
 
-                // Clones because mb may be replaced by a later frame, and each consumer needs its
-                // own bitmap.
-                Photobase64 = CommonFunc.GetBase64(CommonFunc.ZoomImage((Bitmap)mb.Clone(), 320));
-                FSDK.CImage image1 = new FSDK.CImage((Bitmap)mb.Clone());
+                // Clones because mb may be replaced and disposed by a later frame. With no frame
+                // yet there is no shot, and Add stays disabled.
+                Bitmap shot;
+                lock (mFrameLock)
+                {
+                    shot = mb == null ? null : (Bitmap)mb.Clone();
+                }
+                if (shot == null)
+                {
+                    return;
+                }
+                Photobase64 = CommonFunc.GetBase64(CommonFunc.ZoomImage(shot, 320));
+                FSDK.CImage image1 = new FSDK.CImage(shot);
                 Luxand.FSDK.TFacePosition facePosition = image1.DetectFace();
                 if (facePosition.w == 0)
                 {
@@ -372,6 +397,7 @@ namespace ScreenLock
                 OPenCamera.Content = "Shot";
                 SelectPhoto.IsEnabled = false;
                 // Add stays disabled while the camera runs, until a shot with a face is taken.
+                Photobase64 = "";
                 Add.IsEnabled = false;
                 VideoSource.Start();
             }
@@ -382,22 +408,25 @@ namespace ScreenLock
         {
             // Clones because the frame bitmap belongs to the capture source and is not kept after
             // the handler returns.
-            mb = (System.Drawing.Bitmap)eventArgs.Frame.Clone();
+            Bitmap frame = (System.Drawing.Bitmap)eventArgs.Frame.Clone();
             // Mirrors the image horizontally. The preview, the stored photo and the template all
             // come from this mirrored frame.
-            mb.RotateFlip(RotateFlipType.RotateNoneFlipX);
+            frame.RotateFlip(RotateFlipType.RotateNoneFlipX);
             
             try
             {
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
 
-                mb.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+                frame.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
                 ms.Seek(0, System.IO.SeekOrigin.Begin);
 
                 var bi = new BitmapImage();
                 bi.BeginInit();
+                // Loaded at once, so that the stream can be closed
+                bi.CacheOption = BitmapCacheOption.OnLoad;
                 bi.StreamSource = ms;
                 bi.EndInit();
+                ms.Dispose();
 
                 // Freezing lets the bitmap created on the capture thread be used by the UI thread.
                 bi.Freeze();
@@ -413,6 +442,14 @@ namespace ScreenLock
             catch (Exception ex)
             {
             }            
+
+            // The frame is shown before it is shared, so the two threads never use one bitmap at once
+            lock (mFrameLock)
+            {
+                if (mb != null)
+                    mb.Dispose();
+                mb = frame;
+            }
         }
     }
 }

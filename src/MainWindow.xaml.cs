@@ -101,11 +101,14 @@ namespace ScreenLock
         {
             // Clones because the frame bitmap belongs to the capture source.
             Bitmap frame = (Bitmap)eventArgs.Frame.Clone();
+            // Shown before it is shared, so the two threads never use one bitmap at once
+            var bi = CommonFunc.ConvertBitmapImage(frame);
             lock (mFrameLock)
             {
+                if (mb != null)
+                    mb.Dispose();
                 mb = frame;
             }
-            var bi = CommonFunc.ConvertBitmapImage(frame);
             // NewFrame runs on the capture thread, so the control is updated through the Dispatcher.
             Dispatcher.BeginInvoke(new Action(delegate
             {
@@ -133,7 +136,7 @@ namespace ScreenLock
             });
         }
 
-        // Called with null, at times twice, when nothing matches: the screen stays locked.
+        // Called with null when nothing matches: the screen stays locked.
         private void Recognition_Callback(FRUser user)
         {
             if (user == null)

@@ -36,12 +36,13 @@ namespace ScreenLock
             {
                 GC.Collect();
                 Callback(mResultDetectList);
+                return;
             }
             else if (faces[0].w < 100)
             {
                 GC.Collect();
                 Callback(mResultDetectList);
-                
+                return;
             }
             else
             {

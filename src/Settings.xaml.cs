@@ -116,6 +116,7 @@ namespace ScreenLock
                 MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
             {
 
+                FRUser user = MainWindow.UserList[sss];
                 MainWindow.UserList.Remove(sss);
 
               
@@ -127,17 +128,21 @@ namespace ScreenLock
                 {
                     // Writes the same "ID===template!!!photo" line format as Adduser.Add_Click,
                     // rebuilt from the in-memory list after the removal.
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(templeFile, false);
-                    foreach (KeyValuePair<string, FRUser> userlist in MainWindow.UserList)
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(templeFile, false))
                     {
-                        sw.WriteLine(userlist.Key + "===" + Convert.ToBase64String(userlist.Value.Templete) + "!!!" + userlist.Value.Photo);
+                        foreach (KeyValuePair<string, FRUser> userlist in MainWindow.UserList)
+                        {
+                            sw.WriteLine(userlist.Key + "===" + Convert.ToBase64String(userlist.Value.Templete) + "!!!" + userlist.Value.Photo);
 
+                        }
                     }
-
-                    sw.Close();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // Not saved: the user goes back into the list
+                    MainWindow.UserList.Add(sss, user);
+                    MessageBox.Show("The user could not be deleted: " + ex.Message);
+                    return;
                 }
 
 

@@ -27,12 +27,11 @@ namespace ScreenLock.Tests
         [InlineData(60)]
         public void NoFaceOrTooSmallFaceCallsBackWithNull(int faceWidth)
         {
-            // The callback captures this list; Recognition may call it more than once.
+            // The callback captures this list; Recognition calls it once.
             List<FRUser> results = new List<FRUser>();
             new Recognition(Frame(faceWidth), user => results.Add(user)).StartRecognition();
 
-            Assert.NotEmpty(results);
-            Assert.All(results, Assert.Null);
+            Assert.Null(Assert.Single(results));
         }
     }
 }
