@@ -111,13 +111,13 @@ namespace ScreenLock
             if (mUserlistData == null)
                 return;
 
-            string sss = mUserlistData.Name;
-            if (MessageBox.Show("Do you want to delete the user (" + sss + ") ?", "Delete", 
+            string userId = mUserlistData.Name;
+            if (MessageBox.Show("Do you want to delete the user (" + userId + ") ?", "Delete", 
                 MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
             {
 
-                FRUser user = MainWindow.UserList[sss];
-                MainWindow.UserList.Remove(sss);
+                FRUser user = MainWindow.UserList[userId];
+                MainWindow.UserList.Remove(userId);
 
               
                 string templeFilename = "template.txt";
@@ -140,7 +140,7 @@ namespace ScreenLock
                 catch (Exception ex)
                 {
                     // Not saved: the user goes back into the list
-                    MainWindow.UserList.Add(sss, user);
+                    MainWindow.UserList.Add(userId, user);
                     MessageBox.Show("The user could not be deleted: " + ex.Message);
                     return;
                 }
