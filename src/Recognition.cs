@@ -10,7 +10,7 @@ namespace ScreenLock
         MainWindow.RecognitionCallback Callback;
 
         // Result
-        FRUser mResultDetectList;
+        FRUser mResultDetectUser;
         
 
         /// <summary>
@@ -35,13 +35,13 @@ namespace ScreenLock
             if (faces == null || faces.Length == 0)
             {
                 GC.Collect();
-                Callback(mResultDetectList);
+                Callback(mResultDetectUser);
                 return;
             }
             else if (faces[0].w < 100)
             {
                 GC.Collect();
-                Callback(mResultDetectList);
+                Callback(mResultDetectUser);
                 return;
             }
             else
@@ -57,7 +57,7 @@ namespace ScreenLock
 
                     byte[] FaceTemplate;
                     Luxand.FSDK.GetFaceTemplateInRegion(image.ImageHandle, ref faces[i], out FaceTemplate);
-                    result = DeceteUser(FaceTemplate);
+                    result = DetectUser(FaceTemplate);
                 }
             }
 
@@ -67,7 +67,7 @@ namespace ScreenLock
        
         #region Private method
 
-        private FRUser DeceteUser(byte[] FaceTemplate)
+        private FRUser DetectUser(byte[] FaceTemplate)
         {
             float similarity = 0;
             // Only scores above 0.99 count. Among those, the highest score wins. If no stored user
@@ -78,8 +78,8 @@ namespace ScreenLock
             foreach (KeyValuePair<string, FRUser> userlist in MainWindow.UserList)
             {
                 // 同じ用人・別人の分け範囲は0～1
-                byte[] userList = userlist.Value.Templete;
-                Luxand.FSDK.MatchFaces(ref userList, ref FaceTemplate, ref similarity);
+                byte[] userTemplate = userlist.Value.Templete;
+                Luxand.FSDK.MatchFaces(ref userTemplate, ref FaceTemplate, ref similarity);
 
                 if (similarity > similarityThreshold && similarity > similarityThresholdMax)
                 {
