@@ -162,8 +162,7 @@ namespace ScreenLock
                 }
 
                 // Replaces the preview set above with the image loaded from the file path.
-                BitmapImage img = CommonFunc.LoadImage(dialog.FileName);
-                RecordPhoto.Source = img;
+                RecordPhoto.Source = CommonFunc.LoadImage(dialog.FileName);
             }
         }
 
