@@ -414,21 +414,8 @@ namespace ScreenLock
             
             try
             {
-                System.IO.MemoryStream ms = new System.IO.MemoryStream();
-
-                frame.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                ms.Seek(0, System.IO.SeekOrigin.Begin);
-
-                var bi = new BitmapImage();
-                bi.BeginInit();
-                // Loaded at once, so that the stream can be closed
-                bi.CacheOption = BitmapCacheOption.OnLoad;
-                bi.StreamSource = ms;
-                bi.EndInit();
-                ms.Dispose();
-
-                // Freezing lets the bitmap created on the capture thread be used by the UI thread.
-                bi.Freeze();
+                // Frozen, so that the bitmap created on the capture thread can be used by the UI thread.
+                var bi = CommonFunc.ConvertBitmapImage(frame);
 
                 // NewFrame runs on the capture thread, so the control is updated through the
                 // Dispatcher.
